@@ -254,18 +254,16 @@ namespace YMODEM
 							{
 								Trace.WriteLine("Received a CAN");
 								q.Clear();
-                                // Exit has no case below, so the loop only polls until the timeout
-                                // ends it with false.
-                                state = State.Exit;
+                                state = State.Exit;    // ends the loop on the next pass with false
 							}
 							else
 							{
 								Trace.WriteLine(string.Format("Received {0} bytes of unknown data", q.Count));
 								q.Clear();
 							}
-							// bytesSent counts whole 1024-byte blocks once sent; for example, one
-							// block of a 4096-byte image reports 25.
-							int percent = (int)(bytesSent * 100f / bytes.Length);
+							// bytesSent counts whole 1024-byte blocks once sent, so it is capped at
+							// the image's size; for example, one block of a 4096-byte image reports 25.
+							int percent = (int)(Math.Min(bytesSent, bytes.Length) * 100f / bytes.Length);
 							bw.ReportProgress(percent, "Downloading Image to UPS - " + percent.ToString() + "%");
 						}
 						else
@@ -325,6 +323,9 @@ namespace YMODEM
 								q.Clear();
 							}
 						}
+						break;
+					case State.Exit:
+						transferDone = true;
 						break;
 					default:
 						break;
