@@ -188,7 +188,7 @@ namespace YMODEM
 							if (q.Peek() == 67)
 							{
 								q.Dequeue();
-								last_packet_sent = BuildHeaderPacket(file, (int)bytes.Length);
+								last_packet_sent = BuildHeaderPacket(file, bytes.Length);
 								Send(_port, last_packet_sent);
 								timeOfEvent = DateTime.Now;
 								state_after_ack = State.Transfering;
@@ -364,7 +364,7 @@ namespace YMODEM
 
 		private void Send(SerialPort port, byte data)
 		{
-			Trace.WriteLine(string.Format("Sending a single byte"));
+			Trace.WriteLine("Sending a single byte");
 			port.Write(new byte[] { data }, 0, 1);
 		}
 		
@@ -419,7 +419,7 @@ namespace YMODEM
 
 			// The block number wraps: packetNumber 256 gives 0x00 with complement 0xFF, and 257
 			// gives 0x01 with 0xFE.
-			byte blockNumber = (byte)((packetNumber) & 0xFF);
+			byte blockNumber = (byte)(packetNumber & 0xFF);
 			byte blockNumberComplement = (byte)~blockNumber;
 			ret[1] = blockNumber;
 			ret[2] = blockNumberComplement;
