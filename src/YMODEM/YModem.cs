@@ -185,7 +185,7 @@ namespace YMODEM
 							
 							// Any other byte is discarded. A match sends header block 0 and queues
 							// Transfering as the stage that follows its ACK.
-							if (q.Peek() == 67)
+							if (q.Peek() == 'C')
 							{
 								q.Dequeue();
 								last_packet_sent = BuildHeaderPacket(file, bytes.Length);
